@@ -8,10 +8,8 @@ using Android.Content;
 using Android.Content.PM;
 using Android.OS;
 using Android.Runtime;
-using Android.Util;
 using Android.Widget;
 using Android.Views;
-using Android.Views.InputMethods;
 
 namespace Yeti.Android
 {

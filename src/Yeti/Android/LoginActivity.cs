@@ -5,13 +5,10 @@ using Android.Content;
 using Android.Content.PM;
 using Android.OS;
 using Android.Runtime;
-using Android.Util;
 using Android.Views;
-using Android.Views.InputMethods;
 using Android.Widget;
 
 using LorriNor.Core;
-using Android.Text;
 using Android.Graphics;
 
 namespace Yeti.Android

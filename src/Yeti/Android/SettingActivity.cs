@@ -7,7 +7,6 @@ using Android.Content;
 using Android.Content.PM;
 using Android.OS;
 using Android.Runtime;
-using Android.Util;
 using Android.Widget;
 
 using LorriNor.Core;

@@ -5,7 +5,6 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using System.Timers;
-using Java.IO;
 
 using LorriNor.Core;
 

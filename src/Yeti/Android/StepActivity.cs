@@ -104,7 +104,7 @@ namespace Yeti.Android
             _applySensitivityBtn.Click += delegate {
                 User current = Security.GetCurrentSignedInUser();
                 var result =  WebService.SetSensitivity(current.Username, current.SessionKey, float.Parse(_sensitivityValue.Text), float.Parse(_sensitivityIOSValue.Text));
-                if(result.Result == WebService.ChallengeServiceResult.Success){
+                if(result.Result == WebService.WebServiceResult.Success){
                     DisplayAlert("Success", "Global Sensitivity Set");
                 }else
                 {

@@ -6,7 +6,6 @@ using Android.Content;
 using Android.Content.PM;
 using Android.OS;
 using Android.Runtime;
-using Android.Util;
 using Android.Views;
 using Android.Widget;
 
@@ -59,7 +58,7 @@ namespace Yeti.Android
 			
 			//Get sensitivity from service
 			var sensitivity = WebService.GetSensitivity();
-			if(sensitivity.Result == WebService.ChallengeServiceResult.Success){
+			if(sensitivity.Result == WebService.WebServiceResult.Success){
 				Settings.Shared.IOSSensitivity = sensitivity.Data.IOSSensitivity;
 				Settings.Shared.AndroidSensitivity = sensitivity.Data.AndroidSensitivity;
 			}
