@@ -39,16 +39,15 @@ namespace Android.Content
 	public class Intent
 	{
 		internal Type Component { get; private set; }
-		internal ActivityFlags Flags { get; private set; }
 
 		public Intent(Context packageContext, Type type)
 		{
 			Component = type;
 		}
 
+		/// <summary>The device has one task, so flags change nothing.</summary>
 		public Intent AddFlags(ActivityFlags flags)
 		{
-			Flags |= flags;
 			return this;
 		}
 	}

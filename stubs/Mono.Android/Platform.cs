@@ -52,13 +52,11 @@ namespace Android.Hardware
 
 	public class SensorEvent
 	{
-		internal SensorEvent(Sensor sensor, IList<float> values)
+		internal SensorEvent(IList<float> values)
 		{
-			Sensor = sensor;
 			Values = values;
 		}
 
-		public Sensor Sensor { get; private set; }
 		public IList<float> Values { get; private set; }
 	}
 
@@ -96,7 +94,7 @@ namespace Android.Hardware
 		internal void Deliver(float x, float y, float z)
 		{
 			foreach (ISensorEventListener listener in _listeners.ToArray())
-				listener.OnSensorChanged(new SensorEvent(_accelerometer, new[] { x, y, z }));
+				listener.OnSensorChanged(new SensorEvent(new[] { x, y, z }));
 		}
 
 		internal void Clear()

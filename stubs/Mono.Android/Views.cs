@@ -13,8 +13,7 @@ namespace Android.Views
 	public enum ViewStates
 	{
 		Visible = 0,
-		Invisible = 4,
-		Gone = 8
+		Invisible = 4
 	}
 
 	public class View
@@ -211,7 +210,7 @@ namespace Android.Widget
 
 		public TabSpec NewTabSpec(string tag)
 		{
-			return new TabSpec(tag);
+			return new TabSpec();
 		}
 
 		/// <summary>The first tab added is shown at once.</summary>
@@ -252,12 +251,10 @@ namespace Android.Widget
 
 		public class TabSpec
 		{
-			internal TabSpec(string tag)
+			internal TabSpec()
 			{
-				Tag = tag;
 			}
 
-			internal string Tag { get; private set; }
 			internal string Label { get; private set; }
 			internal Intent Content { get; private set; }
 			internal Activity Activity { get; set; }
