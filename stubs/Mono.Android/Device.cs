@@ -75,7 +75,7 @@ namespace AndroidHost
 		/// <summary>The value of Resource.kind.name, or null where there is none.</summary>
 		internal static int? ResourceId(string kind, string name)
 		{
-			FieldInfo field = Fields(kind).FirstOrDefault(f => f.Name == name.Replace('.', '_'));
+			FieldInfo field = Fields(kind).FirstOrDefault(f => f.Name == name);
 			return field == null ? (int?)null : (int)field.GetValue(null);
 		}
 

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using LorriNor.Core.Services.Mail;
 using Xunit;
 
@@ -28,12 +27,12 @@ namespace Yeti.Tests
                 server.BeginErrorReadLine();
                 try
                 {
-                    WaitUntil(() => Listening(port));
+                    Phone.WaitUntil(() => Listening(port), "the SMTP server never listened");
                     SmtpConnection connection = new SmtpConnection { Host = "127.0.0.1", Port = port, Username = "walker", Password = "secret", FromEmail = "walker@example.com", Timeout = 10000 };
                     SmtpMailer mailer = new SmtpMailer(connection);
 
                     Assert.Equal(SendStatus.Success, mailer.SendEmail("friend@example.com", "Weekly steps", "12000 steps this week"));
-                    WaitUntil(() => { lock (printed) return printed.ToString().Contains("Subject: Weekly steps"); });
+                    Phone.WaitUntil(() => { lock (printed) return printed.ToString().Contains("Subject: Weekly steps"); }, "the SMTP server never printed the subject");
 
                     connection.FromEmail = "not an address";
                     Assert.Equal(SendStatus.InvalidFromAddress, mailer.SendEmail("friend@example.com", "Weekly steps", "body"));
@@ -55,16 +54,6 @@ namespace Yeti.Tests
             catch (SocketException)
             {
                 return false;
-            }
-        }
-
-        static void WaitUntil(Func<bool> condition)
-        {
-            DateTime until = DateTime.Now.AddSeconds(10);
-            while (!condition())
-            {
-                Assert.True(DateTime.Now < until, "timed out");
-                Thread.Sleep(100);
             }
         }
     }

@@ -54,13 +54,18 @@ namespace Yeti.Tests
         /// <summary>Waits until the app has printed text since from (the Steps tab refreshes each second).</summary>
         public string WaitFor(string text, int from = 0, bool screen = false)
         {
+            string printed = null;
+            WaitUntil(() => (printed = screen ? Do("screen") : Printed.Substring(from)).Contains(text), "never printed: " + text);
+            return printed;
+        }
+
+        /// <summary>Polls the condition for up to ten seconds.</summary>
+        public static void WaitUntil(Func<bool> condition, string failure)
+        {
             DateTime until = DateTime.Now.AddSeconds(10);
-            while (true)
+            while (!condition())
             {
-                string printed = screen ? Do("screen") : Printed.Substring(from);
-                if (printed.Contains(text))
-                    return printed;
-                Assert.True(DateTime.Now < until, "never printed: " + text + "\n" + printed);
+                Assert.True(DateTime.Now < until, failure);
                 Thread.Sleep(100);
             }
         }
