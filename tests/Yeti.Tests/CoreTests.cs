@@ -77,7 +77,8 @@ namespace Yeti.Tests
         public void DistanceAndProgressInMilesAndKilometres()
         {
             Challenge challenge = Open(1, "amy");
-            challenge.Steps = 1000;
+            challenge.Steps = 400;
+            challenge.StepsRecorded = 600;
             Assert.Equal("0.44 Miles", challenge.GetDistanceTraveled(true));
             Assert.Equal("0.72 Kilometers", challenge.GetDistanceTraveled(false));
             Assert.Equal("44.5 %", challenge.GetProgress());

@@ -247,9 +247,8 @@ namespace LorriNor.Core
         double GetMilesTraveled()
         {
         	double averageStepLength = (_avgStepLengthMen + _avgStepLengthWomen) / 2;
-        	// Only Steps counts here, not StepsRecorded. Example: 1000 steps is 716 m, about 0.44
-        	// miles.
-        	double distanceInMeters = Steps * averageStepLength;
+        	// Steps and StepsRecorded both count. Example: 1000 steps is 716 m, about 0.44 miles.
+        	double distanceInMeters = (Steps + StepsRecorded) * averageStepLength;
         	double distanceInMiles = distanceInMeters * 0.000621371192;
             return distanceInMiles;
         }
@@ -274,7 +273,7 @@ namespace LorriNor.Core
         {
             // TargetSteps is 0 when the target distance is 0, which makes this division NaN or
             // infinity.
-            double percent = ((((double)Steps) / ((double)TargetSteps)) * 100);
+            double percent = ((((double)(Steps + StepsRecorded)) / ((double)TargetSteps)) * 100);
             percent = Math.Round(percent, 2, MidpointRounding.AwayFromZero);
             return percent + " %";
         }
