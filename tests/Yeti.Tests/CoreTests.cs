@@ -56,11 +56,11 @@ namespace Yeti.Tests
         }
 
         [Fact]
-        public void AddStepCompletesAChallengeOnceItsStepsHaveReachedTheTarget()
+        public void AddStepCompletesAChallengeOnTheStepThatReachesTheTarget()
         {
             Challenge challenge = Open(1, "amy");
             challenge.Start();
-            challenge.Steps = challenge.TargetSteps - 1;
+            challenge.Steps = challenge.TargetSteps - 2;
             challenge.AddStep();
             Assert.Equal("In Progress", Challenge.Find("amy", 1).Status);
 

@@ -189,23 +189,23 @@ namespace LorriNor.Core
         
         public void AddStep()
         {
-			// The target check runs before the step is added, so completion is noticed one call
-			// after the target is reached.
+            Steps++;
+            
+			// The target check runs after the step is added, so the step that reaches the
+			// target completes the challenge.
 			if(Steps + StepsRecorded >= TargetSteps && !IsComplete())
 				CompleteChallenge();
-            
-            Steps++;
             
             Save();
         }
         
         public void AddStep(int steps)
         {
-			// Same order as AddStep(): the check sees the count before these steps are added.
+            Steps += steps;
+            
+			// Same order as AddStep(): the check sees the count after these steps are added.
 			if(Steps + StepsRecorded >= TargetSteps && !IsComplete())
 				CompleteChallenge();
-            
-            Steps += steps;
             
             Save();
         }
