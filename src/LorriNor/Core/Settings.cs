@@ -15,7 +15,7 @@ namespace LorriNor.Core
     	string _endpoint = "http://www.stepchallenge.example/api/user/";
 		bool _isMiles;
 		bool _isAutoSync;
-		int _updateInterval;
+		int _updateInterval = 5;
 		DateTime _lastSyncTime;
 	
 		/// <summary>
@@ -223,8 +223,8 @@ namespace LorriNor.Core
         
         public string GetUpdateIntervalString()
         {
-			// Values are minutes, e.g. 1440 is one day and 4320 is three days. Other values,
-			// including an unset 0, show as 5 Minutes.
+			// Values are minutes, e.g. 1440 is one day and 4320 is three days. Other values
+			// show as 5 Minutes.
 			switch(UpdateInterval)
 	        {
 	        	case 1:
