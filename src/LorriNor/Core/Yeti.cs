@@ -226,11 +226,8 @@ namespace LorriNor.Core
                 _worker.RunWorkerAsync();
             }
 
-            // Only start timer if user wants automating syncing            
-            if (Settings.Shared.IsAutoSync)
-            {
-                StartTimer();
-            }            
+            // Start the timer again in either mode, as OnCreate does: NeedSynced skips its ticks in Manual mode.
+            StartTimer();
         }
 
         private SyncResult SyncTask(bool scheduled)
