@@ -131,7 +131,7 @@ namespace YetiServer
 			{
 				if (!_sessions.ContainsKey(Value(query, "session_key")))
 				{
-					status = 401;
+					status = 403;
 					return Message("Session is not live");
 				}
 				JToken open = _challenges.FirstOrDefault(c => Day((int)c["start_day"]) <= DateTime.UtcNow && DateTime.UtcNow < Day((int)c["end_day"]));
@@ -143,7 +143,7 @@ namespace YetiServer
 				string email;
 				if (!_sessions.TryGetValue(Value(form, "session_key"), out email))
 				{
-					status = 401;
+					status = 403;
 					return Message("Session is not live");
 				}
 				int id = int.Parse(contribute.Groups[1].Value);

@@ -72,15 +72,24 @@ namespace Yeti.Tests
         [Fact]
         public void ASyncWithASessionTheServerNoLongerKnowsSignsTheUserOut()
         {
-            using (Phone phone = new Phone())
-            {
-                phone.SignIn(Walker, WalkerPassword);
-                WebService.SignOut(User.Find(Walker).SessionKey);
-                int from = phone.Printed.Length;
-                phone.Do("click SyncButton");
-                phone.WaitFor("Dialog: Incorrect email or password", from);
-                Assert.False(User.Find(Walker).IsAuthenticated);
-            }
+            // The server refuses the session with 403 when the sync fetches the open challenge, or
+            // first when it submits the steps of a challenge in progress.
+            foreach (bool inProgress in new[] { false, true })
+                using (Phone phone = new Phone())
+                {
+                    phone.SignIn(Walker, WalkerPassword);
+                    if (inProgress)
+                    {
+                        phone.Do("click SyncButton");
+                        phone.WaitFor("Sync Was Successfull.");
+                        phone.Do("ok", "tab 1", "item ListViewChallenges 0");
+                    }
+                    WebService.SignOut(User.Find(Walker).SessionKey);
+                    int from = phone.Printed.Length;
+                    phone.Do("click SyncButton");
+                    phone.WaitFor("Dialog: Incorrect email or password", from);
+                    Assert.False(User.Find(Walker).IsAuthenticated);
+                }
         }
 
         [Fact]
@@ -114,7 +123,7 @@ namespace Yeti.Tests
                 phone.SignIn(Walker, WalkerPassword);
                 string sessionKey = User.Find(Walker).SessionKey;
                 phone.Do("tab 2", "click SignOutButton");
-                Assert.Equal(StatusCode.Unauthorised, ActiveChallengeStatus(sessionKey));
+                Assert.Equal(StatusCode.Forbidden, ActiveChallengeStatus(sessionKey));
             }
         }
     }

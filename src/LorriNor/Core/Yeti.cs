@@ -381,6 +381,7 @@ namespace LorriNor.Core
                     return WebServiceResult.Success;
                 case StatusCode.NoNetwork:
                     return WebServiceResult.NoNetwork;
+                case StatusCode.Forbidden:
                 case StatusCode.Unauthorised:
                     return WebServiceResult.Unauthorised;
                 default:
@@ -623,7 +624,7 @@ namespace LorriNor.Core
             }
             else if (requestResult.StatusCode == StatusCode.Forbidden)
             {
-                result.Result = LorriNor.Core.WebService.WebServiceResult.Success;                
+                result.Result = LorriNor.Core.WebService.WebServiceResult.Unauthorised;                
             }
             else
             {
