@@ -107,7 +107,6 @@ namespace YetiServer
 		{
 			status = 200;
 			Match contribute = Regex.Match(path, "^/api/user/challenge/(-?[0-9]+)/contribute$");
-			Match setSettings = Regex.Match(path, "^/yetiservice.svc/settings/([^/]+)/([^/]+)$");
 
 			if (method == "POST" && path == "/api/user/login")
 			{
@@ -167,9 +166,8 @@ namespace YetiServer
 			{
 				return new JObject { { "AndroidSensitivity", _androidSensitivity }, { "IOSSensitivity", _iOSSensitivity } }.ToString(Formatting.None);
 			}
-			if (method == "POST" && setSettings.Success)
+			if (method == "POST" && path == "/yetiservice.svc/settings")
 			{
-				JToken account = Account(Uri.UnescapeDataString(setSettings.Groups[1].Value));
 				float android, ios;
 				JObject values;
 				try
@@ -181,7 +179,8 @@ namespace YetiServer
 					status = 400;
 					return Message("The body must be a JSON object");
 				}
-				if (account == null || Md5((string)account["password"]) != setSettings.Groups[2].Value
+				JToken account = Account((string)values["Username"]);
+				if (account == null || Md5((string)account["password"]) != (string)values["Password"]
 					|| !float.TryParse((string)values["AndroidSensitivity"], NumberStyles.Float, CultureInfo.InvariantCulture, out android)
 					|| !float.TryParse((string)values["IOSSensitivity"], NumberStyles.Float, CultureInfo.InvariantCulture, out ios))
 					return "false";

@@ -104,6 +104,8 @@ namespace Yeti.Tests
                 Assert.Equal(0.84f, Settings.Shared.IOSSensitivity);
 
                 Assert.Contains("Dialog: Success", phone.Do("seek SensitivitySlider 55", "seek SensitivitySliderIOS 91", "click ApplySensitivity"));
+                // The credentials go in the body, not in the path.
+                Assert.Contains("POST yeti.example/yetiservice.svc/settings -> 200", phone.Printed);
                 WebService.SensitivityResult served = WebService.GetSensitivity();
                 Assert.Equal(0.55f, served.Data.AndroidSensitivity);
                 Assert.Equal(0.91f, served.Data.IOSSensitivity);

@@ -421,8 +421,10 @@ namespace LorriNor.Core
             Dictionary<string, string> parameters = new Dictionary<string, string>();
             parameters.Add("AndroidSensitivity", android.ToString());
             parameters.Add("IOSSensitivity", ios.ToString());
+            parameters.Add("Username", user);
+            parameters.Add("Password", password);
 
-            RequestResult requestResult = service.PostRequest(string.Format ( "settings/{0}/{1}", user, password ), parameters, ContentType.Json);
+            RequestResult requestResult = service.PostRequest("settings", parameters, ContentType.Json);
 
             if (requestResult.StatusCode == StatusCode.Success)
             {
