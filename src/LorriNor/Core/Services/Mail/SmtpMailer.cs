@@ -74,6 +74,10 @@ namespace LorriNor.Core.Services.Mail
 							return SendStatus.TimedOut;
 					}
 				}
+				finally
+				{
+					smtpClient.Dispose();
+				}
 			}
 			
 			return SendStatus.Failed;	
