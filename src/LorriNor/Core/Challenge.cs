@@ -500,8 +500,7 @@ Status = '{11}' WHERE ChallengeId = {0}", ChallengeId, Escape(Name), Escape(Desc
         }
                
 		/// <summary>
-		/// Returns null only when no row matches; on a database error it returns an empty Challenge
-		/// instead.
+		/// Returns null when no row matches, and on a database error.
 		/// </summary>
 		public static Challenge GetCurrentChallengeForUser(string username)
         {
@@ -544,6 +543,7 @@ Status = '{11}' WHERE ChallengeId = {0}", ChallengeId, Escape(Name), Escape(Desc
             catch(Exception ex)
             {
                 Logger.Trace("DB Error: {0}", ex);
+                return null;
             }
             finally
             {
