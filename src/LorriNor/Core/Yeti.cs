@@ -708,6 +708,7 @@ namespace LorriNor.Core
                     catch (Exception ex)
                     {
                         Logger.Trace("Failed to Submit Steps:  {0}", ex);
+                        result.Result = LorriNor.Core.WebService.WebServiceResult.ServerError;
                     }
 
                 }
