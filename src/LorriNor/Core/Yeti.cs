@@ -187,6 +187,7 @@ namespace LorriNor.Core
 
         System.ComponentModel.BackgroundWorker _worker;
         System.Timers.Timer _timer;
+        readonly object _syncLock = new object();
 
         public SyncService()
         {
@@ -216,7 +217,14 @@ namespace LorriNor.Core
             _worker.WorkerSupportsCancellation = true;
             _worker.DoWork += (sender, e) =>
             {
-                SyncResult result = SyncTask(scheduled);
+                SyncResult result;
+
+                // A cancelled sync still runs to its end, so the next one waits for it instead of
+                // submitting the same steps alongside it.
+                lock (_syncLock)
+                {
+                    result = SyncTask(scheduled);
+                }
 
                 OnSyncFinished(result);
             };
