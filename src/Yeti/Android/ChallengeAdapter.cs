@@ -51,10 +51,10 @@ namespace Yeti.Android
             View view = convertView;
             // A recycled row keeps its old text, so all three fields are always overwritten below.
             if (view == null)
-                view = _context.LayoutInflater.Inflate(2130903041, null);
-            view.FindViewById<TextView>(2131165188).Text = challenge.GetStartEndString();
-            view.FindViewById<TextView>(2131165189).Text = challenge.Name;            
-			view.FindViewById<TextView>(2131165190).Text = challenge.TargetSteps + " Steps";
+                view = _context.LayoutInflater.Inflate(Resource.Layout.ChallengeRow, null);
+            view.FindViewById<TextView>(Resource.Id.LabelChallengeDates).Text = challenge.GetStartEndString();
+            view.FindViewById<TextView>(Resource.Id.LabelChallengeName).Text = challenge.Name;            
+			view.FindViewById<TextView>(Resource.Id.LabelChallengeSteps).Text = challenge.TargetSteps + " Steps";
             return view;
         }
     }

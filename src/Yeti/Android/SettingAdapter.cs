@@ -50,9 +50,9 @@ namespace Yeti.Android
 			// A recycled row is reused as is; both labels are always reset so no old text shows
 			// through.
 			if(view == null)
-				view = _context.LayoutInflater.Inflate(2130903045, null);
-			view.FindViewById<TextView>(2131165205).Text = tableItem.LeftText;
-			view.FindViewById<TextView>(2131165204).Text = tableItem.RightText;
+				view = _context.LayoutInflater.Inflate(Resource.Layout.SettingRow, null);
+			view.FindViewById<TextView>(Resource.Id.LabelSettingLeft).Text = tableItem.LeftText;
+			view.FindViewById<TextView>(Resource.Id.LabelSettingRight).Text = tableItem.RightText;
 			return view;
 		}
 	}
