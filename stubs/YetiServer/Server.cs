@@ -1,5 +1,5 @@
 // Stand-in for the app's two web services, which cannot be had here: the challenge API
-// (Settings.Enpoint, .../api/user/) and the settings service (.../yetiservice.svc/). It is not the
+// (Settings.Endpoint, .../api/user/) and the settings service (.../yetiservice.svc/). It is not the
 // real back end: it answers the calls that LorriNor.Core's WebService makes, from the accounts and
 // challenges in data.json and from the sessions, steps and sensitivities it keeps in memory. The
 // app reaches it through a proxy setting (http_proxy, or WebRequest.DefaultWebProxy), keeping its

@@ -12,7 +12,7 @@ namespace Yeti.Tests
 
         static StatusCode ActiveChallengeStatus(string sessionKey)
         {
-            RestService service = new RestService(Settings.Shared.Enpoint);
+            RestService service = new RestService(Settings.Shared.Endpoint);
             return service.GetRequest("challenge/active", new Dictionary<string, string> { { "session_key", sessionKey } }).StatusCode;
         }
 

@@ -38,7 +38,7 @@ namespace LorriNor.Core
             get { return _instance; }
         }
 
-        public string Enpoint
+        public string Endpoint
         {
             get { return _endpoint; }
         }

@@ -523,8 +523,8 @@ namespace LorriNor.Core
             WebService.SignInResult result = new SignInResult();
             result.Result = LorriNor.Core.WebService.WebServiceResult.Success;
 
-            RestService service = new RestService(Settings.Shared.Enpoint);
-            Logger.Trace("Connect to {0} with username: {1}", Settings.Shared.Enpoint, username);
+            RestService service = new RestService(Settings.Shared.Endpoint);
+            Logger.Trace("Connect to {0} with username: {1}", Settings.Shared.Endpoint, username);
 
             Dictionary<string, string> parameters = new Dictionary<string, string>();
             parameters.Add("email", username);
@@ -566,7 +566,7 @@ namespace LorriNor.Core
 
         public static void SignOut(string sessionKey)
         {
-            RestService service = new RestService(Settings.Shared.Enpoint);
+            RestService service = new RestService(Settings.Shared.Endpoint);
 
             Dictionary<string, string> parameters = new Dictionary<string, string>();
             parameters.Add("session_key", sessionKey);
@@ -587,7 +587,7 @@ namespace LorriNor.Core
             WebService.GetChallengeResult result = new GetChallengeResult();
             result.Result = LorriNor.Core.WebService.WebServiceResult.Success;
 
-            RestService service = new RestService(Settings.Shared.Enpoint);
+            RestService service = new RestService(Settings.Shared.Endpoint);
 
             Dictionary<string, string> parameters = new Dictionary<string, string>();
             parameters.Add("session_key", sessionKey);
@@ -646,7 +646,7 @@ namespace LorriNor.Core
 
         public static SettingResult SetDeviceSensitivity(string sessionKey, string iOSValue, string androidValue)
         {
-            RestService service = new RestService(Settings.Shared.Enpoint);
+            RestService service = new RestService(Settings.Shared.Endpoint);
             WebService.SettingResult result = new SettingResult();
             result.Result = LorriNor.Core.WebService.WebServiceResult.Success;
 
@@ -678,7 +678,7 @@ namespace LorriNor.Core
 
         public static SubmitStepsResult SubmitStepCount(string sessionKey, int challengeId, int stepCount)
         {
-            RestService service = new RestService(Settings.Shared.Enpoint);
+            RestService service = new RestService(Settings.Shared.Endpoint);
             WebService.SubmitStepsResult result = new SubmitStepsResult();
             result.Result = LorriNor.Core.WebService.WebServiceResult.Success;
 
