@@ -124,9 +124,9 @@ namespace LorriNor.Core
 			}
 			
 			// Prepare web request...
-			var webrequest = _endpoint + action + ConvertGetParametersToString(parameters);
+			var url = _endpoint + action + ConvertGetParametersToString(parameters);
 			
-			var request = (HttpWebRequest) WebRequest.Create(webrequest);
+			var request = (HttpWebRequest) WebRequest.Create(url);
 			request.Method = "GET";
 			
 		    try
@@ -146,13 +146,13 @@ namespace LorriNor.Core
 				// its mapped status.
 				if(ex.Response != null)
 				{
-					using(HttpWebResponse httpwebrequest = (HttpWebResponse)ex.Response)
+					using(HttpWebResponse httpWebResponse = (HttpWebResponse)ex.Response)
 					{					
 						using (StreamReader streamReader = new StreamReader(ex.Response.GetResponseStream()))
 						{
 							requestResult.Response = streamReader.ReadToEnd();
-							requestResult.StatusCode = GetStatusCode(httpwebrequest.StatusCode);
-							requestResult.StatusDescription = httpwebrequest.StatusDescription;
+							requestResult.StatusCode = GetStatusCode(httpWebResponse.StatusCode);
+							requestResult.StatusDescription = httpWebResponse.StatusDescription;
 						}					
 					}
 				}
@@ -202,9 +202,9 @@ namespace LorriNor.Core
 			}
 			
 			// Prepare web request...
-			var webrequest = _endpoint + action;
+			var url = _endpoint + action;
 			
-			var request = (HttpWebRequest) WebRequest.Create(webrequest);
+			var request = (HttpWebRequest) WebRequest.Create(url);
 			request.Method = "GET";
 			
 		    try
@@ -222,13 +222,13 @@ namespace LorriNor.Core
 		    {
 				if(ex.Response != null)
 				{
-					using(HttpWebResponse httpwebrequest = (HttpWebResponse)ex.Response)
+					using(HttpWebResponse httpWebResponse = (HttpWebResponse)ex.Response)
 					{					
 						using (StreamReader streamReader = new StreamReader(ex.Response.GetResponseStream()))
 						{
 							requestResult.Response = streamReader.ReadToEnd();
-							requestResult.StatusCode = GetStatusCode(httpwebrequest.StatusCode);
-							requestResult.StatusDescription = httpwebrequest.StatusDescription;
+							requestResult.StatusCode = GetStatusCode(httpWebResponse.StatusCode);
+							requestResult.StatusDescription = httpWebResponse.StatusDescription;
 						}					
 					}
 				}
@@ -274,9 +274,9 @@ namespace LorriNor.Core
 			}
 			
 			// Prepare web request...
-			var webrequest = _endpoint + action;
+			var url = _endpoint + action;
 			
-			var request = (HttpWebRequest) WebRequest.Create(webrequest);
+			var request = (HttpWebRequest) WebRequest.Create(url);
 			request.Method = "POST";
 			
 			// Anything that is not FormUrlEncoded is sent as JSON.
@@ -325,13 +325,13 @@ namespace LorriNor.Core
 				
 				if(ex.Response != null)
 				{
-					using(HttpWebResponse httpwebrequest = (HttpWebResponse)ex.Response)
+					using(HttpWebResponse httpWebResponse = (HttpWebResponse)ex.Response)
 					{					
 						using (StreamReader streamReader = new StreamReader(ex.Response.GetResponseStream()))
 						{
 							requestResult.Response = streamReader.ReadToEnd();
-							requestResult.StatusCode = GetStatusCode(httpwebrequest.StatusCode);
-							requestResult.StatusDescription = httpwebrequest.StatusDescription;
+							requestResult.StatusCode = GetStatusCode(httpWebResponse.StatusCode);
+							requestResult.StatusDescription = httpWebResponse.StatusDescription;
 							Logger.Trace("WebException Reponse:  {0}", requestResult.Response);
 							Logger.Trace("WebException StatusCode:  {0}", requestResult.StatusCode);
 						}
