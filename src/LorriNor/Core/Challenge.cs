@@ -96,7 +96,7 @@ namespace LorriNor.Core
         /// </summary>
         double _avgStepLengthMen = 0.762;  //30 inch steps
         double _avgStepLengthWomen = 0.670; //26 inch steps
-        int _steps;
+        int _targetSteps;
         public int TargetSteps
         {
         	get
@@ -104,7 +104,7 @@ namespace LorriNor.Core
         		// Recomputed on each read, so a later change to TargetDistanceInMiles is reflected
         		// at once.
         		CalculateTargetSteps();
-        		return _steps;
+        		return _targetSteps;
         	}
         }
 
@@ -118,7 +118,7 @@ namespace LorriNor.Core
         	// truncation.
         	double avgStepLengthCombined = (_avgStepLengthMen + _avgStepLengthWomen) / 2;
         	double distanceInMeters = TargetDistanceInMiles * 1609.344;
-        	_steps = (int) (distanceInMeters / avgStepLengthCombined);
+        	_targetSteps = (int) (distanceInMeters / avgStepLengthCombined);
         }
         
         public string GetSteps()
