@@ -273,7 +273,7 @@ namespace LorriNor.Core
         {
             // TargetSteps is 0 when the target distance is 0, which makes this division NaN or
             // infinity.
-            double percent = ((((double)(Steps + StepsRecorded)) / ((double)TargetSteps)) * 100);
+            double percent = ((double)(Steps + StepsRecorded) / TargetSteps) * 100;
             percent = Math.Round(percent, 2, MidpointRounding.AwayFromZero);
             return percent + " %";
         }
