@@ -68,7 +68,7 @@ namespace LorriNor.Core.Services.Mail
 				{
 					// Only a timeout is told apart, and only by matching the exception's message
 					// text; any other send error falls through to Failed.
-					switch(ex.Message.ToString())
+					switch(ex.Message)
 					{
 						case "The operation has timed out.":
 							return SendStatus.TimedOut;
