@@ -7,7 +7,6 @@ using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using LorriNor.Core;
 
 namespace LorriNor.Core
 {
@@ -137,25 +136,25 @@ namespace LorriNor.Core
     public class SyncResult
     {
         public bool ScheduledSync { get; set; }
-        public LorriNor.Core.Result Result { get; set; }
+        public Result Result { get; set; }
         public int StepsContributed { get; set; }
 
         public SyncResult()
         {
-            this.Result = LorriNor.Core.Result.Failed;
+            this.Result = Result.Failed;
         }
 
         public string GetMessageTitle()
         {
             switch (Result)
             {
-                case LorriNor.Core.Result.Success:
+                case Result.Success:
                     return "Sync Complete";
-                case LorriNor.Core.Result.NoNetwork:
+                case Result.NoNetwork:
                     return "Network Connection";
-                case LorriNor.Core.Result.Unauthorised:
+                case Result.Unauthorised:
                     return "Incorrect email or password";
-                case LorriNor.Core.Result.FailedDemoUser:
+                case Result.FailedDemoUser:
                     return "Cant Sync";
                 default:
                     return "Failed";
@@ -166,13 +165,13 @@ namespace LorriNor.Core
         {
             switch (Result)
             {
-                case LorriNor.Core.Result.Success:
+                case Result.Success:
                     return string.Format("Sync Was Successfull. {0} Steps contributed.", StepsContributed);
-                case LorriNor.Core.Result.NoNetwork:
+                case Result.NoNetwork:
                     return "Could not connect to the server. Check your internet.";
-                case LorriNor.Core.Result.Unauthorised:
+                case Result.Unauthorised:
                     return "Try your email or password again.";
-                case LorriNor.Core.Result.FailedDemoUser:
+                case Result.FailedDemoUser:
                     return "Cant Sync with Demo User";
                 default:
                     return "Failed";
@@ -247,7 +246,7 @@ namespace LorriNor.Core
             
             if (user.Username.Equals("norteno"))
             {
-                syncResult.Result = LorriNor.Core.Result.FailedDemoUser;
+                syncResult.Result = Result.FailedDemoUser;
                 return syncResult;
             }
 
@@ -263,7 +262,7 @@ namespace LorriNor.Core
                     // Failed to Sync Steps to Server.
                     syncResult.Result = GetSyncResult(result.Result);
 
-                    if (syncResult.Result == LorriNor.Core.Result.Unauthorised)
+                    if (syncResult.Result == Result.Unauthorised)
                     {
                         // Session Key has expired and the user has not been authenticated.
                         user.IsAuthenticated = false;
@@ -290,7 +289,7 @@ namespace LorriNor.Core
                 // Failed to Get Current Challenge.
                 syncResult.Result = GetSyncResult(challengeResult.Result);
 
-                if (syncResult.Result == LorriNor.Core.Result.Unauthorised)
+                if (syncResult.Result == Result.Unauthorised)
                 {
                     // Session Key has expired and the user has not been authenticated.
                     user.IsAuthenticated = false;
@@ -300,22 +299,22 @@ namespace LorriNor.Core
                 return syncResult;
             }
 
-            syncResult.Result = LorriNor.Core.Result.Success;
+            syncResult.Result = Result.Success;
             return syncResult;
         }
 
-        private LorriNor.Core.Result GetSyncResult(WebService.WebServiceResult webServiceResult)
+        private Result GetSyncResult(WebService.WebServiceResult webServiceResult)
         {
             switch (webServiceResult)
             {
                 case WebService.WebServiceResult.Success:
-                    return LorriNor.Core.Result.Success;
+                    return Result.Success;
                 case WebService.WebServiceResult.NoNetwork:
-                    return LorriNor.Core.Result.NoNetwork;
+                    return Result.NoNetwork;
                 case WebService.WebServiceResult.Unauthorised:
-                    return LorriNor.Core.Result.Unauthorised;
+                    return Result.Unauthorised;
                 default:
-                    return LorriNor.Core.Result.Failed;
+                    return Result.Failed;
             }
         }
 
@@ -381,7 +380,7 @@ namespace LorriNor.Core
         {
         }
 
-        private static LorriNor.Core.WebService.WebServiceResult GetWebServiceResult(StatusCode statusCode)
+        private static WebServiceResult GetWebServiceResult(StatusCode statusCode)
         {
             switch (statusCode)
             {
@@ -438,11 +437,11 @@ namespace LorriNor.Core
             {
                 if (Convert.ToBoolean(requestResult.Response))
                 {
-                    result.Result = LorriNor.Core.WebService.WebServiceResult.Success;
+                    result.Result = WebServiceResult.Success;
                 }
                 else
                 {
-                    result.Result = LorriNor.Core.WebService.WebServiceResult.ServerError;
+                    result.Result = WebServiceResult.ServerError;
                 }
             }
             else
@@ -491,29 +490,29 @@ namespace LorriNor.Core
         public class SignInResult
         {
             public string SessionKey { get; set; }
-            public LorriNor.Core.WebService.WebServiceResult Result { get; set; }
+            public WebServiceResult Result { get; set; }
         }
 
         public class SensitivityResult
         {
-            public LorriNor.Core.WebService.WebServiceResult Result { get; set; }
+            public WebServiceResult Result { get; set; }
             public WebService.SensitivityDto Data { get; set; }
         }
 
         public class GetChallengeResult
         {
-            public LorriNor.Core.WebService.WebServiceResult Result { get; set; }
+            public WebServiceResult Result { get; set; }
         }
 
         public class SubmitStepsResult
         {
-            public LorriNor.Core.WebService.WebServiceResult Result { get; set; }
+            public WebServiceResult Result { get; set; }
             public int StepsContributed { get; set; }
         }
 
         public class SettingResult
         {
-            public LorriNor.Core.WebService.WebServiceResult Result { get; set; }
+            public WebServiceResult Result { get; set; }
             public string IOSValue { get; set; }
             public string AndroidValue { get; set; }
         }
@@ -521,7 +520,7 @@ namespace LorriNor.Core
         public static SignInResult SignIn(string username, string hashedPassword)
         {
             WebService.SignInResult result = new SignInResult();
-            result.Result = LorriNor.Core.WebService.WebServiceResult.Success;
+            result.Result = WebServiceResult.Success;
 
             RestService service = new RestService(Settings.Shared.Endpoint);
             Logger.Trace("Connect to {0} with username: {1}", Settings.Shared.Endpoint, username);
@@ -543,18 +542,18 @@ namespace LorriNor.Core
                 if (response != null)
                 {
                     result.SessionKey = response.SessionKey;
-                    result.Result = LorriNor.Core.WebService.WebServiceResult.Success;
+                    result.Result = WebServiceResult.Success;
                     Logger.Trace("Response SessionKey received");
                 }
                 else
                 {
-                    result.Result = LorriNor.Core.WebService.WebServiceResult.FailedToGetSessionKey;
+                    result.Result = WebServiceResult.FailedToGetSessionKey;
                 }
                
             }
             else if (requestResult.StatusCode == StatusCode.Forbidden)
             {
-                result.Result = LorriNor.Core.WebService.WebServiceResult.Unauthorised;
+                result.Result = WebServiceResult.Unauthorised;
             }
             else
             {
@@ -585,7 +584,7 @@ namespace LorriNor.Core
         public static GetChallengeResult GetCurrentChallenge(string sessionKey)
         {
             WebService.GetChallengeResult result = new GetChallengeResult();
-            result.Result = LorriNor.Core.WebService.WebServiceResult.Success;
+            result.Result = WebServiceResult.Success;
 
             RestService service = new RestService(Settings.Shared.Endpoint);
 
@@ -634,7 +633,7 @@ namespace LorriNor.Core
             }
             else if (requestResult.StatusCode == StatusCode.Forbidden)
             {
-                result.Result = LorriNor.Core.WebService.WebServiceResult.Unauthorised;                
+                result.Result = WebServiceResult.Unauthorised;                
             }
             else
             {
@@ -648,7 +647,7 @@ namespace LorriNor.Core
         {
             RestService service = new RestService(Settings.Shared.Endpoint);
             WebService.SettingResult result = new SettingResult();
-            result.Result = LorriNor.Core.WebService.WebServiceResult.Success;
+            result.Result = WebServiceResult.Success;
 
             Dictionary<string, string> parameters = new Dictionary<string, string>();
             parameters.Add("session_key", sessionKey);
@@ -661,11 +660,11 @@ namespace LorriNor.Core
             {    
                 if (requestResult.StatusDescription == HttpStatusCode.Forbidden.ToString())
                 {
-                    result.Result = LorriNor.Core.WebService.WebServiceResult.Unauthorised;
+                    result.Result = WebServiceResult.Unauthorised;
                 }
                 else
                 {
-                    result.Result = LorriNor.Core.WebService.WebServiceResult.Success;
+                    result.Result = WebServiceResult.Success;
                 }
             }
             else
@@ -680,7 +679,7 @@ namespace LorriNor.Core
         {
             RestService service = new RestService(Settings.Shared.Endpoint);
             WebService.SubmitStepsResult result = new SubmitStepsResult();
-            result.Result = LorriNor.Core.WebService.WebServiceResult.Success;
+            result.Result = WebServiceResult.Success;
 
             Dictionary<string, string> parameters = new Dictionary<string, string>();
             parameters.Add("session_key", sessionKey);
@@ -695,11 +694,11 @@ namespace LorriNor.Core
               
                 if (requestResult.StatusDescription == HttpStatusCode.Forbidden.ToString())
                 {
-                    result.Result = LorriNor.Core.WebService.WebServiceResult.Unauthorised;
+                    result.Result = WebServiceResult.Unauthorised;
                 }
                 else
                 {
-                    result.Result = LorriNor.Core.WebService.WebServiceResult.Success;
+                    result.Result = WebServiceResult.Success;
 
                     try
                     {
@@ -716,7 +715,7 @@ namespace LorriNor.Core
                     catch (Exception ex)
                     {
                         Logger.Trace("Failed to Submit Steps:  {0}", ex);
-                        result.Result = LorriNor.Core.WebService.WebServiceResult.ServerError;
+                        result.Result = WebServiceResult.ServerError;
                     }
 
                 }

@@ -28,7 +28,7 @@ namespace Yeti.Android
 			base.OnCreate();
 
 			_stepDetector = new StepDetector();
-			_stepDetector.Sensitivity = LorriNor.Core.Settings.Shared.AndroidSensitivity;
+			_stepDetector.Sensitivity = Settings.Shared.AndroidSensitivity;
 			// Each step goes to the signed-in user's current challenge, and only while that
 			// challenge is neither expired nor complete; otherwise the step is dropped.
 			_stepDetector.StepDetected += delegate()
@@ -73,7 +73,7 @@ namespace Yeti.Android
 			
 			// Sensitivity is read again at each start, so a change to the setting takes effect
 			// when the service is next started.
-			_stepDetector.Sensitivity = LorriNor.Core.Settings.Shared.AndroidSensitivity;
+			_stepDetector.Sensitivity = Settings.Shared.AndroidSensitivity;
 			
 			// Start the service and register the sensoer...
 			_sensorManager = (SensorManager)GetSystemService(Context.SensorService);			

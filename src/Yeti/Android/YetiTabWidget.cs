@@ -39,7 +39,7 @@ namespace Yeti.Android
 			
 			_syncService = new SyncService();
 			_syncService.StartTimer();
-			_syncService.SyncFinished += delegate(LorriNor.Core.SyncResult result) {
+			_syncService.SyncFinished += delegate(SyncResult result) {
 				this.RunOnUiThread(()=>{
 					// Only manual syncs show an alert. Scheduled results are only logged.
 					if( result.ScheduledSync == false)
