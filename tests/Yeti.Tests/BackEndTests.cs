@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Yeti.Tests
 {
-    /// <summary>The jobs that reach the back end, against the stand-in server in-process.</summary>
+    /// <summary>What the app asks of the back end, tested against the stand-in server in-process.</summary>
     public class BackEndTests
     {
         const string Walker = "walker@example.com";

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Yeti.Tests
 {
-    /// <summary>The jobs of the Android front end, driven through the stand-in host as a person would.</summary>
+    /// <summary>The Android front end, driven through the stand-in host as a person would.</summary>
     public class PhoneTests
     {
         const string Demo = "<demo-password>";
