@@ -90,7 +90,7 @@ namespace Yeti.Tests
             {
                 phone.SignIn("norteno", Demo);
                 phone.Do("tab 1", "item ListViewChallenges 0");
-                phone.Do("shake 1 0 0", "shake 0 1 0", "shake 1 0 0", "wait 250", "shake 0 1 0", "wait 250", "shake 1 0 0");
+                phone.Do("shake 0 1 0", "shake 1 0 0", "wait 250", "shake 0 1 0", "wait 250", "shake 1 0 0");
                 Assert.Equal(3, Challenge.GetCurrentChallengeForUser("norteno").Steps);
                 phone.WaitFor("LabelStepsValue TextView \"3\"", screen: true);
 
