@@ -551,10 +551,6 @@ namespace LorriNor.Core
                 }
                
             }
-            else if (requestResult.StatusCode == StatusCode.Forbidden)
-            {
-                result.Result = WebServiceResult.Unauthorised;
-            }
             else
             {
                 result.Result = GetWebServiceResult(requestResult.StatusCode);
@@ -630,10 +626,6 @@ namespace LorriNor.Core
                         challenge.Save();
                     }
                 }
-            }
-            else if (requestResult.StatusCode == StatusCode.Forbidden)
-            {
-                result.Result = WebServiceResult.Unauthorised;                
             }
             else
             {
